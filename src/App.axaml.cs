@@ -15,6 +15,7 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new FenetrePrincipale();
+            Program.Apres((FenetrePrincipale)desktop.MainWindow);
         }
         base.OnFrameworkInitializationCompleted();
     }

@@ -92,6 +92,7 @@ internal sealed class FenetrePrincipale : Window
     public FenetrePrincipale()
     {
         reglages = Reglages.Charger();
+        Themes.Appliquer(reglages.Theme);
         vue = new VueHexa();
         barre = new ScrollBar { Orientation = Orientation.Vertical, AllowAutoHide = false };
         valeurs = new TextBlock[Inspecteur.Noms.Length];
@@ -961,7 +962,7 @@ internal sealed class FenetrePrincipale : Window
     {
         if (doc == null) return;
         long? p = await Fenetres.AllerA(this, doc, vue.Curseur);
-        if (p != null) vue.Aller(p.Value, false, centrer: true);
+        if (p != null) vue.Aller(p.Value, false, enHaut: true);
         vue.Focus();
     }
 
@@ -970,7 +971,7 @@ internal sealed class FenetrePrincipale : Window
         if (doc == null) return;
         long s = vue.Curseur / doc.TailleSecteur + sens;
         s = Math.Clamp(s, 0, doc.Secteurs - 1);
-        vue.Aller(s * doc.TailleSecteur, false, centrer: true);
+        vue.Aller(s * doc.TailleSecteur, false, enHaut: true);
     }
 
     private async void Rechercher()

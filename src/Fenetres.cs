@@ -77,12 +77,12 @@ public static class Fenetres
     public static Task Info(Window parent, string texte) => Question(parent, texte, "OK", null);
 
     public static async Task<bool> Question(Window parent, string texte, string oui = "Oui",
-        string? non = "Non", bool danger = false)
+        string? non = "Non", bool risque = false)
     {
         var f = Fenetre(parent, "Hexa Facile", 500);
         bool r = false;
         var yes = Bouton(oui, true);
-        if (danger) yes.Background = new SolidColorBrush(Color.Parse("#B3261E"));
+        if (risque) yes.Background = new SolidColorBrush(Color.Parse("#B3261E"));
         yes.Click += (_, _) => { r = true; f.Close(); };
 
         var boutons = new List<Button>();
