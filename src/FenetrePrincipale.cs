@@ -987,7 +987,7 @@ internal sealed class FenetrePrincipale : Window
     {
         if (doc == null) return;
         if (derniereRecherche == null) { Rechercher(); return; }
-        long depart = arriere ? vue.Curseur : vue.Curseur + 1;
+        long depart = arriere ? vue.SelDebut : vue.Curseur + 1;
         await Chercher(arriere, depart);
     }
 

@@ -118,7 +118,7 @@ public static class Fenetres
         var position = new RadioButton { Content = "Position (octet)", GroupName = "aller", IsChecked = !doc.Source.EstDisque };
         var secteur = new RadioButton { Content = $"Secteur ({doc.TailleSecteur} octets)", GroupName = "aller",
             IsChecked = doc.Source.EstDisque };
-        var erreur = new TextBlock { Foreground = new SolidColorBrush(Color.Parse("#FF8A80")), IsVisible = false };
+        var erreur = new TextBlock { Foreground = new SolidColorBrush(Color.Parse("#FF8A80")), IsVisible = false, TextWrapping = TextWrapping.Wrap };
 
         var ok = Bouton("Aller", true);
         var non = Bouton("Annuler");
