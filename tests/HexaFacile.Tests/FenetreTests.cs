@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -118,7 +119,12 @@ public class FenetreTests : IDisposable
         await echec;
         Assert.Null(f.Doc);
 
-        await f.EssaiOuvrir(chemin);
+        // Glisser-déposer le fichier dans la fenêtre.
+        var donnees = new DataObject();
+        donnees.Set(DataFormats.Files, new[] { await f.StorageProvider.TryGetFileFromPathAsync(new Uri(chemin)) });
+        foreach (var etape in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            f.DragDrop(new Point(300, 300), etape, donnees, DragDropEffects.Copy);
+        Attendre(() => f.Doc != null);
         Assert.Equal(5000, f.Doc!.Longueur);
         Assert.Equal("Hexa Facile — essai.bin", f.Title);
         Assert.Contains("Taille : 4,9 Ko (5", Textes(f));
@@ -266,11 +272,11 @@ public class FenetreTests : IDisposable
         var f = await Ouvrir();
         f.Vue.Selectionner(0x100, 0x102);
         Touche(f, Key.C, RawInputModifiers.Control);
-        Assert.Equal("42 6F 6E", await f.Clipboard!.GetTextAsync());
+        Assert.Equal("42 6F 6E", await f.Clipboard!.TryGetTextAsync());
         Touche(f, Key.C, RawInputModifiers.Control | RawInputModifiers.Shift);
-        Assert.Equal("Bon", await f.Clipboard.GetTextAsync());
+        Assert.Equal("Bon", await f.Clipboard.TryGetTextAsync());
 
-        await f.Clipboard.SetTextAsync("DE AD");
+        await f.Clipboard!.SetTextAsync("DE AD");
         Touche(f, Key.V, RawInputModifiers.Control);
         Attendre(() => f.Doc!.Octet(0x101) == 0xAD);
         Assert.Equal(0xDE, f.Doc!.Octet(0x100));
