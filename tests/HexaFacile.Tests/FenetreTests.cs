@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -99,7 +100,7 @@ public class FenetreTests : IDisposable
     }
 
     /// <summary>Ouvre le dialogue par un raccourci, y tape le texte et clique le bouton.</summary>
-    private static Window Remplir(Window f, Key raccourci, string texte, string bouton)
+    private static Window Demander(Window f, Key raccourci, string texte, string bouton)
     {
         Touche(f, raccourci, RawInputModifiers.Control);
         var d = Dialogue(f);
@@ -312,7 +313,7 @@ public class FenetreTests : IDisposable
     public async Task Aller_a_une_position_ou_un_secteur()
     {
         var f = await Ouvrir();
-        var d = Remplir(f, Key.G, "zz", "Aller");
+        var d = Demander(f, Key.G, "zz", "Aller");
         Assert.Contains("Écrivez un nombre", Textes(d));
         d.GetLogicalDescendants().OfType<TextBox>().First().Text = "5000";
         Cliquer(d, "Aller");
@@ -321,7 +322,7 @@ public class FenetreTests : IDisposable
         Cliquer(d, "Aller");
         Attendre(() => f.Vue.Curseur == 0x1F0);
 
-        Remplir(f, Key.G, "+10", "Aller");
+        Demander(f, Key.G, "+10", "Aller");
         Attendre(() => f.Vue.Curseur == 0x1FA);
         Touche(f, Key.G, RawInputModifiers.Control);
         d = Dialogue(f);
@@ -335,7 +336,7 @@ public class FenetreTests : IDisposable
     public async Task Rechercher_suivant_precedent_et_rien_trouve()
     {
         var f = await Ouvrir();
-        Remplir(f, Key.F, "bonjour", "Chercher");
+        Demander(f, Key.F, "bonjour", "Chercher");
         Attendre(() => f.Vue.SelDebut == 0x100 && f.Vue.SelLongueur == 7);
         Touche(f, Key.F3);
         Attendre(() => f.Vue.SelDebut == 0x900);
