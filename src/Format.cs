@@ -31,7 +31,8 @@ public static class Format
         if (t.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) return Hexa(t[2..], out n);
         if (t.EndsWith('h') || t.EndsWith('H')) return Hexa(t[..^1], out n);
         if (long.TryParse(t, NumberStyles.None, CultureInfo.InvariantCulture, out n)) return true;
-        return t.Any(char.IsLetter) & Hexa(t, out n);
+        n = 0;
+        return t.Any(char.IsLetter) && Hexa(t, out n);
     }
 
     private static bool Hexa(string t, out long n)
