@@ -99,13 +99,19 @@ public class FenetreTests : IDisposable
         return d;
     }
 
+    /// <summary>Écrit le texte dans la boîte du dialogue et clique le bouton.</summary>
+    private static void Saisir(Window d, string texte, string bouton)
+    {
+        d.GetLogicalDescendants().OfType<TextBox>().First().Text = texte;
+        Cliquer(d, bouton);
+    }
+
     /// <summary>Ouvre le dialogue par un raccourci, y tape le texte et clique le bouton.</summary>
     private static Window Demander(Window f, Key raccourci, string texte, string bouton)
     {
         Touche(f, raccourci, RawInputModifiers.Control);
         var d = Dialogue(f);
-        d.GetLogicalDescendants().OfType<TextBox>().First().Text = texte;
-        Cliquer(d, bouton);
+        Saisir(d, texte, bouton);
         return d;
     }
 
@@ -298,11 +304,9 @@ public class FenetreTests : IDisposable
 
         Menu(f, "Remplir la sélection…");
         var d = Dialogue(f);
-        d.GetLogicalDescendants().OfType<TextBox>().First().Text = "DE A";
-        Cliquer(d, "Remplir");
+        Saisir(d, "DE A", "Remplir");
         Assert.Contains("Écrivez un ou plusieurs octets", Textes(d));
-        d.GetLogicalDescendants().OfType<TextBox>().First().Text = "DE AD";
-        Cliquer(d, "Remplir");
+        Saisir(d, "DE AD", "Remplir");
         Attendre(() => f.Doc!.Modifs.Count > 0);
         Assert.Equal(0xDE, f.Doc!.Octet(4608));
         Assert.Equal(0xAD, f.Doc.Octet(4999));
@@ -315,11 +319,9 @@ public class FenetreTests : IDisposable
         var f = await Ouvrir();
         var d = Demander(f, Key.G, "zz", "Aller");
         Assert.Contains("Écrivez un nombre", Textes(d));
-        d.GetLogicalDescendants().OfType<TextBox>().First().Text = "5000";
-        Cliquer(d, "Aller");
+        Saisir(d, "5000", "Aller");
         Assert.Contains("Hors limites : la fin est à 4", Textes(d));
-        d.GetLogicalDescendants().OfType<TextBox>().First().Text = "0x1F0";
-        Cliquer(d, "Aller");
+        Saisir(d, "0x1F0", "Aller");
         Attendre(() => f.Vue.Curseur == 0x1F0);
 
         Demander(f, Key.G, "+10", "Aller");
@@ -327,8 +329,7 @@ public class FenetreTests : IDisposable
         Touche(f, Key.G, RawInputModifiers.Control);
         d = Dialogue(f);
         d.GetLogicalDescendants().OfType<RadioButton>().First(r => r.Content is string s && s.StartsWith("Secteur")).IsChecked = true;
-        d.GetLogicalDescendants().OfType<TextBox>().First().Text = "2";
-        Cliquer(d, "Aller");
+        Saisir(d, "2", "Aller");
         Attendre(() => f.Vue.Curseur == 1024);
     }
 
@@ -359,8 +360,7 @@ public class FenetreTests : IDisposable
         var d = Dialogue(f);
         d.GetLogicalDescendants().OfType<RadioButton>().First(r => r.Content as string == type).IsChecked = true;
         d.GetLogicalDescendants().OfType<CheckBox>().First().IsChecked = casse;
-        d.GetLogicalDescendants().OfType<TextBox>().First().Text = texte;
-        Cliquer(d, "Chercher");
+        Saisir(d, texte, "Chercher");
     }
 
     [AvaloniaFact]
