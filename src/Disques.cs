@@ -121,8 +121,10 @@ public sealed class DisqueSource : ISource, IDisposable
     }
 
     /// <summary>
-    /// The read-write handle is opened before the old one is closed. If opening or locking fails,
-    /// the read-only handle stays in place and usable.
+    /// The read-write handle is opened before the old one is closed. If opening fails, the
+    /// read-only handle stays in place and usable. For a volume, the read-only handle is closed
+    /// before the lock, since Windows refuses to lock a volume that another handle holds open, and
+    /// it is reopened if the lock is refused.
     /// </summary>
     public void PreparerEcriture()
     {
@@ -138,11 +140,13 @@ public sealed class DisqueSource : ISource, IDisposable
             if (EstVolume)
             {
                 // Les partitions formatées : on verrouille le volume (sauf le lecteur système)
+                h.Dispose();
                 if (!Controle(nouveau, FSCTL_LOCK_VOLUME))
                 {
                     // Locking fails while the volume is in use. The new handle is dropped and the
-                    // source keeps reading as before.
+                    // source reopens read-only and keeps reading as before.
                     nouveau.Dispose();
+                    h = Ouvrir(Chemin, GENERIC_READ, FILE_FLAG_NO_BUFFERING);
                     throw new IOException(
                         "Ce lecteur est utilisé (fichiers ouverts, ou c'est le lecteur de Windows). " +
                         "Windows refuse de le verrouiller pour y écrire.");
@@ -152,7 +156,8 @@ public sealed class DisqueSource : ISource, IDisposable
                 Controle(nouveau, FSCTL_DISMOUNT_VOLUME);
                 verrouille = true;
             }
-            // The old handle is replaced only once every step has succeeded.
+            // The old handle is replaced only once every step has succeeded (a volume's is
+            // already closed).
             h.Dispose();
             h = nouveau;
         }

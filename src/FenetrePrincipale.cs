@@ -467,7 +467,9 @@ internal sealed class FenetrePrincipale : Window
         AddHandler(DragDrop.DropEvent, async (_, e) =>
         {
             var p = e.Data.GetFiles()?.Select(x => x.TryGetLocalPath()).FirstOrDefault(x => x != null);
-            if (p != null && File.Exists(p)) await Ouvrir(new FichierSource(p));
+            if (p == null || !File.Exists(p)) return;
+            try { await Ouvrir(new FichierSource(p)); }
+            catch (Exception ex) { await Fenetres.Info(this, "Impossible d'ouvrir ce fichier :\n" + ex.Message); }
         }, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
 
         // Fermeture : on demande ce qu'il faut faire des changements non enregistrés.
@@ -813,6 +815,9 @@ internal sealed class FenetrePrincipale : Window
             return;
         }
 
+        // Tache refuse tant qu'une autre tâche tourne : rien n'est écrit, et le fichier choisi,
+        // peut-être un fichier existant, ne doit pas être effacé.
+        if (tache != null) return;
         bool ok = await Tache("Copie de " + Format.Taille(longueur), (p, t) => doc.Copier(debut, longueur, chemin, p, t));
         if (ok)
             await Fenetres.Info(this, "Enregistré : " + chemin + "\n" + Format.Taille(longueur)

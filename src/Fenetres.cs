@@ -179,7 +179,7 @@ public static class Fenetres
         // Rappeler ce qui a été tapé la dernière fois.
         if (precedente is not null)
         {
-            boite.Text = precedente.Description.StartsWith("hexa:") ? precedente.Description[5..] : precedente.Description.Replace("texte:", "");
+            boite.Text = precedente.Description.StartsWith("hexa:") ? precedente.Description[5..] : precedente.Description[6..];
             if (precedente.Description.StartsWith("hexa:")) hexa.IsChecked = true;
         }
 

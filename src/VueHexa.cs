@@ -346,9 +346,10 @@ sealed class VueHexa : Control
     public void Selectionner(long debut, long fin)
     {
         if (Doc == null) return;
-        // Unlike Aller, the anchor is always set, and it may lie after the cursor.
-        Ancre = Math.Clamp(debut, 0, Doc.Longueur - 1);
-        Curseur = Math.Clamp(fin, 0, Doc.Longueur - 1);
+        // Unlike Aller, the anchor is always set, and it may lie after the cursor. As in Aller,
+        // both are clamped to 0 for an empty document.
+        Ancre = Math.Clamp(debut, 0, Math.Max(0, Doc.Longueur - 1));
+        Curseur = Math.Clamp(fin, 0, Math.Max(0, Doc.Longueur - 1));
         demi = 0;
         Visible(); InvalidateVisual(); Deplace?.Invoke();
     }
@@ -430,8 +431,10 @@ sealed class VueHexa : Control
                 if (LectureSeule) { EcritureRefusee?.Invoke(); return; }
                 // Identité pour tout ce qui tient en un octet (caractères ASCII et le
                 // bloc latin-1 supplémentaire) ; au-delà, le caractère est encodé :
-                // le tableau serait autrement tronqué à un seul octet.
-                byte[] octets = c <= 0xFF ? new[] { (byte)c } : System.Text.Encoding.UTF8.GetBytes(c.ToString());
+                // le tableau serait autrement tronqué à un seul octet. Une paire de substitution
+                // (hors du plan de base) est encodée en entier.
+                byte[] octets = c <= 0xFF ? new[] { (byte)c }
+                    : System.Text.Encoding.UTF8.GetBytes(char.IsSurrogatePair(t, k) ? t.Substring(k++, 2) : c.ToString());
                 Doc.Changer(System.Linq.Enumerable.Select(octets,
                     (b, i) => (Curseur + i, b)));
                 Ancre = -1;

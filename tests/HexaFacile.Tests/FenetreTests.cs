@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using Avalonia;
 using Avalonia.Controls;
@@ -8,6 +9,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 
 [assembly: AvaloniaTestApplication(typeof(HexaFacile.Tests.FenetreTests))]
@@ -126,11 +128,14 @@ public class FenetreTests : IDisposable
         await echec;
         Assert.Null(f.Doc);
 
-        // Glisser-déposer le fichier dans la fenêtre.
-        var donnees = new DataObject();
-        donnees.Set(DataFormats.Files, new[] { await f.StorageProvider.TryGetFileFromPathAsync(new Uri(chemin)) });
-        foreach (var etape in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
-            f.DragDrop(new Point(300, 300), etape, donnees, DragDropEffects.Copy);
+        // Glisser-déposer un fichier verrouillé par un autre donne le message ; libre, il s'ouvre.
+        using (new FileStream(chemin, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            await Deposer(f, chemin);
+            Assert.Contains("Impossible d'ouvrir ce fichier", Textes(Repondre(f, "OK")));
+        }
+        Assert.Null(f.Doc);
+        await Deposer(f, chemin);
         Attendre(() => f.Doc != null);
         Assert.Equal(5000, f.Doc!.Longueur);
         Assert.Equal("Hexa Facile — essai.bin", f.Title);
@@ -141,6 +146,15 @@ public class FenetreTests : IDisposable
             Touche(f, Key.D, RawInputModifiers.Control);
             Assert.Contains("que sur Windows", Textes(Repondre(f, "OK")));
         }
+    }
+
+    private static async Task Deposer(Window f, string fichier)
+    {
+        var donnees = new DataObject();
+        donnees.Set(DataFormats.Files, new[] { await f.StorageProvider.TryGetFileFromPathAsync(new Uri(fichier)) });
+        foreach (var etape in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            f.DragDrop(new Point(300, 300), etape, donnees, DragDropEffects.Copy);
+        Dispatcher.UIThread.RunJobs();
     }
 
     [AvaloniaFact]
@@ -231,6 +245,42 @@ public class FenetreTests : IDisposable
         Dispatcher.UIThread.RunJobs();
         Assert.Empty(f.OwnedWindows);
         Assert.False(f.Doc!.Modifie);
+
+        // Une copie demandée pendant une recherche n'est pas faite, et le fichier choisi reste.
+        string garder = Path.Combine(dossier, "garder.bin"), gros = Path.Combine(dossier, "gros.bin");
+        File.WriteAllText(garder, "garder");
+        using (var s = File.Create(gros)) s.SetLength(1L << 30);
+        var g = new FenetrePrincipale();
+        var fichier = await f.StorageProvider.TryGetFileFromPathAsync(new Uri(garder));
+        ChoixFixe.Poser(g, fichier!);
+        g.Show();
+        await g.EssaiOuvrir(gros);
+        Demander(g, Key.F, "zzz", "Chercher");
+        var stop = g.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "Arrêter");
+        Attendre(() => stop.IsVisible);
+        Menu(g, "Enregistrer une copie (ou l'image du disque)…");
+        Assert.Equal("garder", File.ReadAllText(garder));
+        Cliquer(g, "Arrêter");
+        Attendre(() => !stop.IsVisible);
+    }
+
+    /// <summary>
+    /// Le choix de fichiers d'une fenêtre où Enregistrer rend toujours ce fichier. L'interface ne
+    /// s'implémente pas en code, d'où le mandataire ; la fenêtre le garde dans un champ privé.
+    /// </summary>
+    public class ChoixFixe : DispatchProxy
+    {
+        private IStorageFile? fichier;
+
+        public static void Poser(TopLevel fenetre, IStorageFile fichier)
+        {
+            var c = Create<IStorageProvider, ChoixFixe>();
+            ((ChoixFixe)(object)c).fichier = fichier;
+            typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(fenetre, c);
+        }
+
+        protected override object? Invoke(MethodInfo? methode, object?[]? arguments) =>
+            methode?.Name == nameof(IStorageProvider.SaveFilePickerAsync) ? Task.FromResult(fichier) : throw new NotSupportedException();
     }
 
     [AvaloniaFact]
@@ -311,6 +361,15 @@ public class FenetreTests : IDisposable
         Assert.Equal(0xDE, f.Doc!.Octet(4608));
         Assert.Equal(0xAD, f.Doc.Octet(4999));
         Assert.Equal(7, f.Doc.Octet(1));
+
+        // Un fichier vide : tout sélectionner laisse le curseur à 0.
+        Menu(f, "Fermer");
+        Repondre(f, "Ne pas enregistrer");
+        Attendre(() => f.Doc == null);
+        File.WriteAllBytes(chemin, []);
+        await f.EssaiOuvrir(chemin);
+        Touche(f, Key.A, RawInputModifiers.Control);
+        Assert.Equal(0, f.Vue.Curseur);
     }
 
     [AvaloniaFact]
