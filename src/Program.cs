@@ -158,13 +158,11 @@ public static class Program
 
         void frapper(string t)
         {
-            VueHexa cible = v;
-            cible.RaiseEvent(new TextInputEventArgs { Text = t, RoutedEvent = InputElement.TextInputEvent });
+            v.RaiseEvent(new TextInputEventArgs { Text = t, RoutedEvent = InputElement.TextInputEvent });
         }
         void key(Key k, KeyModifiers m = KeyModifiers.None)
         {
-            VueHexa cible = v;
-            cible.RaiseEvent(new KeyEventArgs { Key = k, KeyModifiers = m, RoutedEvent = InputElement.KeyDownEvent });
+            v.RaiseEvent(new KeyEventArgs { Key = k, KeyModifiers = m, RoutedEvent = InputElement.KeyDownEvent });
         }
     }
 
@@ -204,8 +202,8 @@ public static class Program
                 Foreground = Brushes.White,
                 [Canvas.LeftProperty] = 76 * k, [Canvas.TopProperty] = 118 * k,
             });
-            c.Measure(new((double)t, (double)t));
-            c.Arrange(new(0, 0, (double)t, (double)t));
+            c.Measure(new(t, t));
+            c.Arrange(new(0, 0, t, t));
             using var bmp = new RenderTargetBitmap(new PixelSize(t, t), new Vector(96, 96));
             bmp.Render(c);
             using var png = new MemoryStream();
@@ -391,13 +389,13 @@ public static class Program
         public bool EstVolume => false;
         public int Lire(long pos, Span<byte> dest)
         {
-            if (pos % 512 != 0 || dest.Length % 512 != 0) throw new ArgumentException("non aligné");
+            if (pos % TailleSecteur != 0 || dest.Length % TailleSecteur != 0) throw new ArgumentException("non aligné");
             return f.Lire(pos, dest);
         }
         public void PreparerEcriture() => f.PreparerEcriture();
         public void Ecrire(long pos, ReadOnlySpan<byte> d)
         {
-            if (pos % 512 != 0 || d.Length % 512 != 0) throw new ArgumentException("non aligné");
+            if (pos % TailleSecteur != 0 || d.Length % TailleSecteur != 0) throw new ArgumentException("non aligné");
             f.Ecrire(pos, d);
         }
         public void FinirEcriture() => f.FinirEcriture();
