@@ -37,26 +37,25 @@ public static class Inspecteur
         t[9] = n >= 4 ? BitConverter.Int32BitsToSingle((int)u32).ToString("G7", fr) : Vide;
         t[10] = n >= 8 ? BitConverter.Int64BitsToDouble((long)u64).ToString("G15", fr) : Vide;
 
-        var ansi = _ansi;
         t[11] = n >= 1 ? Car(ansi.GetString(o, 0, 1)) : Vide;
         t[12] = n >= 1 ? Utf8(o, n) : Vide;
         t[13] = n >= 2 ? Car(((char)(le ? BinaryPrimitives.ReadUInt16LittleEndian(z) : BinaryPrimitives.ReadUInt16BigEndian(z))).ToString()) : Vide;
-        t[14] = n >= 4 ? Date(() => DateTimeOffset.FromUnixTimeSeconds((long)u32).UtcDateTime) : Vide;
+        t[14] = n >= 4 ? Date(() => DateTimeOffset.FromUnixTimeSeconds(u32).UtcDateTime) : Vide;
         t[15] = n >= 8 ? Date(() => DateTime.FromFileTimeUtc((long)u64)) : Vide;
         t[16] = n >= 4 ? DateDos(u32) : Vide;
         t[17] = n >= 16 ? new Guid(z[..16]).ToString().ToUpperInvariant() : Vide;
         return t;
     }
 
-    private static readonly Encoding _ansi;
+    private static readonly Encoding ansi;
     static Inspecteur()
     {
         try
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            _ansi = Encoding.GetEncoding(1252);
+            ansi = Encoding.GetEncoding(1252);
         }
-        catch { _ansi = Encoding.Latin1; }
+        catch { ansi = Encoding.Latin1; }
     }
 
     /// Un caractère de contrôle se montre sous la forme « (contrôle N) ».
@@ -70,8 +69,7 @@ public static class Inspecteur
         try
         {
             var s = new UTF8Encoding(false, true).GetString(o, 0, taille);
-            var car = Car(s);
-            return $"{car}  (U+{char.ConvertToUtf32(s, 0):X4}, {taille} octet{(taille > 1 ? "s" : "")})";
+            return $"{Car(s)}  (U+{char.ConvertToUtf32(s, 0):X4}, {taille} octet{(taille > 1 ? "s" : "")})";
         }
         catch { return "(invalide)"; }
     }
