@@ -30,7 +30,7 @@ sealed class VueHexa : Control
     /// Holds 0 or 1; 1 means the high digit of the current byte has been typed and the next hex
     /// digit sets the low one.
     /// </summary>
-    private int demi;           // Quel chiffre du couple est saisi (UI).
+    private int demi;           // Quel chiffre du couple est saisi.
     private long haut;          // Première ligne visible.
     /// <summary>
     /// glisse is true from a left-button press until release, and drives drag selection; majBarre
@@ -202,13 +202,13 @@ sealed class VueHexa : Control
         ctx.DrawLine(filet, new Point(XHexa - cw * 1.5, 0), new Point(XHexa - cw * 1.5, Bounds.Height));
         ctx.DrawLine(filet, new Point(XTexte - cw * 1.5, 0), new Point(XTexte - cw * 1.5, Bounds.Height));
 
-        int py = Col(ParLigne - 1) + 2;
+        int largeurHexa = Col(ParLigne - 1) + 2;
         // Each line is split into three strings per column: normal, zero or unreadable, and
         // modified. Every character goes into exactly one of them, so the three draws overlap
         // without colliding.
-        var bh = new char[py];      // Caractères d'une ligne, remplis en place.
-        var bhZero = new char[py];
-        var bhMod = new char[py];
+        var bh = new char[largeurHexa];      // Caractères d'une ligne, remplis en place.
+        var bhZero = new char[largeurHexa];
+        var bhMod = new char[largeurHexa];
         var bt = new char[ParLigne];
         var btZero = new char[ParLigne];
         var btMod = new char[ParLigne];
@@ -242,7 +242,7 @@ sealed class VueHexa : Control
                 long pos = depart + col;
                 if (pos >= Doc.Longueur) break;
                 int o = Doc.Octet(pos);
-                bool modif_ = Doc.EstModifie(pos);
+                bool estModifie = Doc.EstModifie(pos);
                 double xh = XHexa + Col(col) * cw, xt = XTexte + col * cw;
 
                 // Sélection.
@@ -250,10 +250,10 @@ sealed class VueHexa : Control
                 {
                     // The band extends to the next byte only while the selection continues on the
                     // same line; the last selected byte and the end of a line get a 2.5-cell box.
-                    bool fin = col < ParLigne - 1 && pos < selF;
+                    bool suite = col < ParLigne - 1 && pos < selF;
                     // On déborde sur l'espace de séparation entre deux octets quand la
                     // sélection continue, pour faire un ruban continu.
-                    ctx.FillRectangle(selB, new Rect(xh - cw * 0.25, y, (fin ? Col(col + 1) - Col(col) : 2.5) * cw, lh));
+                    ctx.FillRectangle(selB, new Rect(xh - cw * 0.25, y, (suite ? Col(col + 1) - Col(col) : 2.5) * cw, lh));
                     ctx.FillRectangle(selB, new Rect(xt, y, cw, lh));
                 }
                 // Curseur : plein dans la zone active, simple contour dans l'autre.
@@ -292,11 +292,11 @@ sealed class VueHexa : Control
                 }
                 // Modified bytes take priority; zero and -2 bytes go into the dimmed hex buffer,
                 // everything else into the normal one.
-                var (bd, bz, bm) = modif_ ? (bhMod, btZero!, btMod) : o == 0 || o == -2 ? (bhZero, btZero, btMod) : (bh, btZero, btMod);
+                var (bd, bz, bm) = estModifie ? (bhMod, btZero, btMod) : o == 0 || o == -2 ? (bhZero, btZero, btMod) : (bh, btZero, btMod);
                 bd[Col(col)] = hz[0]; bd[Col(col) + 1] = hz[1];
                 // Un point qui remplace un octet non affichable prend la couleur des zéros ;
                 // un véritable octet 2E reste dans la couleur normale.
-                if (modif_) bm[col] = c;
+                if (estModifie) bm[col] = c;
                 else if (c == '.' && o != 0x2E || o == -2) bz[col] = c;
                 else bt[col] = c;
             }
@@ -435,8 +435,7 @@ sealed class VueHexa : Control
                 // (hors du plan de base) est encodée en entier.
                 byte[] octets = c <= 0xFF ? new[] { (byte)c }
                     : System.Text.Encoding.UTF8.GetBytes(char.IsSurrogatePair(t, k) ? t.Substring(k++, 2) : c.ToString());
-                Doc.Changer(System.Linq.Enumerable.Select(octets,
-                    (b, i) => (Curseur + i, b)));
+                Doc.Changer(octets.Select((b, i) => (Curseur + i, b)));
                 Ancre = -1;
                 // The cursor moves past the written bytes but is clamped to the last byte.
                 Curseur = Math.Min(Doc.Longueur - 1, Curseur + octets.Length);
