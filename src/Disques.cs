@@ -261,11 +261,11 @@ public static class Disques
             // Access 0 asks for no read or write rights; the handle only serves the queries below.
             using var h = Ouvrir(chemin, 0, FILE_FLAG_NO_BUFFERING);
             if (h.IsInvalid) continue;
-            var (taillesecteur, longueur) = Geometrie(h);
+            var (tailleSecteur, longueur) = Geometrie(h);
             var (marque, iface, amovible) = Modele(h);
             // For example: a size, then " · secteurs de 512 octets", then " · NVMe" when the bus
             // is known.
-            string detail = Format.Taille(longueur) + $" · secteurs de {taillesecteur} octets";
+            string detail = Format.Taille(longueur) + $" · secteurs de {tailleSecteur} octets";
             if (iface != "") detail += " · " + iface;
             if (amovible) detail += " · amovible";
             res.Add(new InfoDisque(chemin, $"Disque {n}" + (marque != "" ? " : " + marque : ""), detail, longueur, false));
@@ -308,8 +308,8 @@ public static class Disques
                 using (var hv = Ouvrir(chemin, 0, FILE_FLAG_NO_BUFFERING))
                     if (!hv.IsInvalid)
                     {
-                        int d0 = DisqueDuVolume(hv);
-                        if (d0 >= 0) detail += $" · sur le disque {d0}";
+                        int disque = DisqueDuVolume(hv);
+                        if (disque >= 0) detail += $" · sur le disque {disque}";
                     }
                 // taille stays 0 when the drive was not ready or its properties threw.
                 res.Add(new InfoDisque(chemin, "Lecteur " + nom, detail, taille, true));
