@@ -359,7 +359,7 @@ internal sealed class FenetrePrincipale : Window
         btnAccueilFichier.Click += (_, _) => OuvrirFichier();
         btnAccueilDisque.Click += (_, _) => OuvrirDisque();
 
-        var placeAccueil = new Grid
+        accueil = new Grid
         {
             Children =
             {
@@ -390,8 +390,7 @@ internal sealed class FenetrePrincipale : Window
                     }
                 }
             }
-        };
-        accueil = placeAccueil.Lier(Panel.BackgroundProperty, "hx.Vue");
+        }.Lier(Panel.BackgroundProperty, "hx.Vue");
 
         var corps = new Grid();
         corps.Children.Add(zone);
@@ -423,7 +422,7 @@ internal sealed class FenetrePrincipale : Window
                 }.Lier(BackgroundProperty, "hx.Filet")
             }
         };
-        Grid.SetColumn((GridSplitter)principal.Children[1], 1);
+        Grid.SetColumn(principal.Children[1], 1);
         principal.Children.Add(colonne);
         Grid.SetColumn(colonne, 2);
 
